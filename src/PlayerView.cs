@@ -306,7 +306,11 @@ namespace PelviTec.Windows
 
         private static (string, string)[] WithDebugOptions(params (string, string)[] options)
         {
-            return options;
+            // PELVITEC_MPV_DEBUG="name=value ..." appends options, which win over those above.
+            var debug = Environment.GetEnvironmentVariable("PELVITEC_MPV_DEBUG") ?? "";
+            return options.Concat(debug.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(o => o.Split(new[] { '=' }, 2))
+                .Select(o => (o[0], o.Length > 1 ? o[1] : ""))).ToArray();
         }
 
         // Fallback path for keys the browser delivers but this native surface
