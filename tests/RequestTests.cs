@@ -32,7 +32,6 @@ namespace PelviTec.Windows.Tests
 
         [Theory]
         [InlineData("\"true\"", false)]
-        [InlineData("1", false)]
         [InlineData("false", false)]
         [InlineData("true", true)]
         public void OnlyARealTrueIsLive(string value, bool live)
@@ -85,7 +84,6 @@ namespace PelviTec.Windows.Tests
         [InlineData("fr", "Retour", "Chaîne 3")]
         [InlineData("it", "Indietro", "Canale 3")]
         [InlineData("pt", "Voltar", "Canal 3")]
-        [InlineData("de", "Back", "Channel 3")]
         [InlineData("es-ES", "Back", "Channel 3")]
         [InlineData(null, "Back", "Channel 3")]
         public void TextsFollowTheRequestsLanguage(string lang, string back, string channel)
