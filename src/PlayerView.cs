@@ -177,7 +177,7 @@ namespace PelviTec.Windows
             // The overlay's horizontal resolution follows the control's aspect ratio with a height
             // of 720, so the close control keeps its shape. For example, 1920x1080 gives 1280 and
             // 1000x500 gives 1440.
-            int ar = (int)Math.Round(ClientSize.Width * 720.0 / ClientSize.Height);
+            int resX = (int)Math.Round(ClientSize.Width * 720.0 / ClientSize.Height);
             var box = string.Format(ci,
                 "{{\\an7\\pos({0},{1})\\bord0\\shad0\\1c&H101010&\\1a&H50&\\p1}}m 0 0 l {2} 0 {2} {3} 0 {3}{{\\p0}}",
                 32f, 28f, w, 50f);
@@ -186,7 +186,7 @@ namespace PelviTec.Windows
             // The stable id lets repeated hover updates replace the single
             // close control.
             mpv.Command("osd-overlay", BackOverlay, "ass-events", box + "\n" + text,
-                ar.ToString(ci), "720", "0", "no", "no");
+                resX.ToString(ci), "720", "0", "no", "no");
             backVisible = true;
         }
 
@@ -678,12 +678,12 @@ namespace PelviTec.Windows
                 }
                 if (userTracks)
                 {
-                    var aid = NormLang(mpv.Get("current-tracks/audio/lang"));
-                    if (aid != null) result["audioLang"] = aid;
+                    var audioLang = NormLang(mpv.Get("current-tracks/audio/lang"));
+                    if (audioLang != null) result["audioLang"] = audioLang;
                     // "no" means subtitles are disabled and is reported as "off". Otherwise the
                     // current subtitle language is normalised, and an empty result is omitted.
-                    var sid = mpv.Get("sid") == "no" ? "off" : NormLang(mpv.Get("current-tracks/sub/lang"));
-                    if (sid != null) result["textLang"] = sid;
+                    var textLang = mpv.Get("sid") == "no" ? "off" : NormLang(mpv.Get("current-tracks/sub/lang"));
+                    if (textLang != null) result["textLang"] = textLang;
                 }
                 // mpv is disposed only after every property has been read. Later code relies
                 // solely on the cached fields.
